@@ -39,14 +39,14 @@ namespace EternalDuckHunt3D
         {
             float dx = X - camPos.X, dy = Y - camPos.Y, dz = Z - camPos.Z;
 
-            // Rotating by the negated yaw and then the negated pitch undoes the camera's
-            // orientation. Yaw is applied before pitch, so swapping the two blocks changes the
-            // result whenever both are nonzero.
-            float cYaw = (float)Math.Cos(-camYaw), sYaw = (float)Math.Sin(-camYaw);
+            // Rotating by the yaw and then the pitch undoes the camera's orientation: a positive
+            // yaw turns the view towards +X and a positive pitch looks up. Yaw is applied before
+            // pitch, so swapping the two blocks changes the result whenever both are nonzero.
+            float cYaw = (float)Math.Cos(camYaw), sYaw = (float)Math.Sin(camYaw);
             float x1 = dx * cYaw - dz * sYaw;
             float z1 = dx * sYaw + dz * cYaw;
 
-            float cPitch = (float)Math.Cos(-camPitch), sPitch = (float)Math.Sin(-camPitch);
+            float cPitch = (float)Math.Cos(camPitch), sPitch = (float)Math.Sin(camPitch);
             float y2 = dy * cPitch - z1 * sPitch;
             float z2 = dy * sPitch + z1 * cPitch;
 

@@ -332,7 +332,7 @@ namespace EternalDuckHunt3D
             float velWorldX = duck.Vel.X;
             // Rotates the velocity by the camera yaw, so the sign of velX tells whether the duck
             // moves left or right on screen. Zero counts as facing right.
-            float velX = velWorldX * (float)Math.Cos(-camYaw) - duck.Vel.Z * (float)Math.Sin(-camYaw);
+            float velX = velWorldX * (float)Math.Cos(camYaw) - duck.Vel.Z * (float)Math.Sin(camYaw);
             int facingDir = (velX >= 0) ? 1 : -1;
 
             Color bodyColor, headColor;
