@@ -21,7 +21,6 @@ namespace EternalDuckHunt3D.Tests
         private GameScreenState Screen => _form.Get<GameScreenState>("_screenState");
         private List<Duck> Ducks => _form.Get<List<Duck>>("_ducks");
         private List<Egg> Eggs => _form.Get<List<Egg>>("_eggs");
-        private Point ClientCenter => new Point(_form.ClientSize.Width / 2, _form.ClientSize.Height / 2);
 
         /// <summary>
         /// The world point that lies under the crosshair at the given distance.
@@ -62,7 +61,7 @@ namespace EternalDuckHunt3D.Tests
 
             Assert.Equal(GameScreenState.Playing, Screen);
             Assert.True(_form.Get<bool>("_mouseLocked"));
-            Assert.Equal(_form.PointToScreen(ClientCenter), Cursor.Position);
+            Assert.Equal(_form.PointToScreen(_form.ClientCenter), Cursor.Position);
         }
 
         [Fact]
@@ -86,7 +85,7 @@ namespace EternalDuckHunt3D.Tests
             _form.MoveMouseBy(40, -40);
             Assert.Equal(0.10f, _form.Get<float>("_yaw"), 4);
             Assert.Equal(-0.45f, _form.Get<float>("_pitch"), 4);
-            Assert.Equal(_form.PointToScreen(ClientCenter), Cursor.Position);
+            Assert.Equal(_form.PointToScreen(_form.ClientCenter), Cursor.Position);
             _form.MoveMouseBy(0, -500);
             Assert.Equal(0.65f, _form.Get<float>("_pitch"), 4);
         }
@@ -101,7 +100,7 @@ namespace EternalDuckHunt3D.Tests
             Ducks.AddRange(new[] { target, aside });
             Eggs.Add(egg);
 
-            _form.LeftClick(ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
 
             Assert.False(target.IsAlive);
             Assert.True(aside.IsAlive);
@@ -114,7 +113,7 @@ namespace EternalDuckHunt3D.Tests
             Assert.Equal(new[] { aside }, Ducks);
             Assert.Empty(Eggs);
 
-            _form.LeftClick(ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
             Assert.True(aside.IsAlive);
             Assert.Equal(1, _form.Get<int>("_ducksHit"));
         }
@@ -124,12 +123,12 @@ namespace EternalDuckHunt3D.Tests
         {
             StartPlaying();
 
-            _form.LeftClick(ClientCenter);
-            _form.LeftClick(ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
             Assert.Equal(0, _form.Get<int>("_shells"));
             Assert.Equal(0.75f, _form.Get<float>("_reloadTimer"));
 
-            _form.LeftClick(ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
             _form.Tick(46);
             Assert.Equal(0, _form.Get<int>("_shells"));
             _form.Tick();
@@ -138,7 +137,7 @@ namespace EternalDuckHunt3D.Tests
             _form.Press(Keys.R);
             Assert.True(_form.Get<float>("_reloadTimer") <= 0);
 
-            _form.LeftClick(ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
             _form.Press(Keys.R);
             Assert.Equal(0.65f, _form.Get<float>("_reloadTimer"));
             _form.Tick();
@@ -186,7 +185,7 @@ namespace EternalDuckHunt3D.Tests
         public void RepopulateButtonResetsThePond()
         {
             StartPlaying();
-            _form.LeftClick(ClientCenter);
+            _form.LeftClick(_form.ClientCenter);
             _form.Set("_ducksHit", 5);
             _form.Set("_eggsBroken", 3);
             _form.Set("_ducklingsHatched", 2);

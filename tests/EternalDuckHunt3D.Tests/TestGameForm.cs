@@ -15,6 +15,8 @@ namespace EternalDuckHunt3D.Tests
 
         public void Set(string field, object value) => typeof(GameForm).GetField(field, Private).SetValue(this, value);
 
+        public Point ClientCenter => new Point(ClientSize.Width / 2, ClientSize.Height / 2);
+
         public void ClickOn(string buttonField)
         {
             Rectangle r = Get<Rectangle>(buttonField);
@@ -33,7 +35,7 @@ namespace EternalDuckHunt3D.Tests
 
         public void MoveMouseBy(int dx, int dy)
         {
-            Point center = PointToScreen(new Point(ClientSize.Width / 2, ClientSize.Height / 2));
+            Point center = PointToScreen(ClientCenter);
             Cursor.Position = new Point(center.X + dx, center.Y + dy);
             OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, 0, 0, 0));
         }
