@@ -240,7 +240,8 @@ namespace EternalDuckHunt3D
             }
 
             StateTimer -= dt;
-            if (StateTimer <= 0.0f)
+            // A jump ends only by landing, which sets the timer again.
+            if (StateTimer <= 0.0f && State != DuckState.Jumping)
             {
                 SwitchBehavior(rnd);
             }
@@ -315,7 +316,7 @@ namespace EternalDuckHunt3D
             else
             {
                 // Leaving flight becomes a downward jump, so the duck falls and lands through the
-                // jump physics instead of snapping to the ground. StateTimer is not reset here.
+                // jump physics instead of snapping to the ground. StateTimer is set on landing.
                 if (State == DuckState.Flying)
                 {
                     State = DuckState.Jumping;

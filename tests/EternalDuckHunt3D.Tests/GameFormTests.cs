@@ -22,6 +22,15 @@ namespace EternalDuckHunt3D.Tests
         private List<Duck> Ducks => _form.Get<List<Duck>>("_ducks");
         private List<Egg> Eggs => _form.Get<List<Egg>>("_eggs");
 
+        private class FixedDraw : Random
+        {
+            private readonly double _draw;
+
+            public FixedDraw(double draw) { _draw = draw; }
+
+            public override double NextDouble() => _draw;
+        }
+
         /// <summary>
         /// The world point that lies under the crosshair at the given distance.
         /// </summary>
@@ -238,6 +247,31 @@ namespace EternalDuckHunt3D.Tests
             Egg laid = Assert.Single(Eggs);
             Assert.Equal(0.15f, laid.Pos.Y);
             Assert.True(hen.EggTimer >= 18f);
+        }
+
+        [Fact]
+        public void DuckThatStopsFlyingFallsUntilItLands()
+        {
+            // A draw of 0.9 leaves flight and 0.4 jumps from it; once in the air, 0.9 would walk.
+            foreach (double draw in new[] { 0.9, 0.4 })
+            {
+                Ducks.Clear();
+                Duck duck = new Duck(new Vec3(-40, 22, 30), 1.0f, _rnd) { State = DuckState.Flying, StateTimer = 0.001f };
+                Ducks.Add(duck);
+                _form.Set("_rnd", new FixedDraw(draw));
+                _form.Tick();
+                Assert.Equal(DuckState.Jumping, duck.State);
+
+                _form.Set("_rnd", new FixedDraw(0.9));
+                float height = duck.Pos.Y;
+                while (duck.State == DuckState.Jumping)
+                {
+                    height = duck.Pos.Y;
+                    _form.Tick();
+                }
+                Assert.True(height < 1f, "left the jump at height " + height);
+                Assert.Equal(DuckState.Walking, duck.State);
+            }
         }
 
         [Fact]
