@@ -386,7 +386,7 @@ namespace EternalDuckHunt3D
                     SoundEngine.PlayCrack();
                     
                     // Shell shatter
-                    SpawnShells(e.Pos);
+                    SpawnEggShells(e.Pos);
                 }
             }
         }
@@ -407,7 +407,7 @@ namespace EternalDuckHunt3D
             }
         }
 
-        private void SpawnShells(Vec3 pos)
+        private void SpawnEggShells(Vec3 pos)
         {
             for (int i = 0; i < 12; i++)
             {
@@ -541,17 +541,17 @@ namespace EternalDuckHunt3D
                 {
                     g.FillRectangle(bg, 14, 14, 330, 122);
                     
-                    int legsCount = 0;
+                    int adultsCount = 0;
                     int ducklingsCount = 0;
                     for (int i = 0; i < _ducks.Count; i++)
                     {
                         // The same 0.55 age cutoff picks duckling feather colour in FireShotgun.
                         // The adult count includes flyers.
                         if (_ducks[i].Age < 0.55f) ducklingsCount++;
-                        else legsCount++;
+                        else adultsCount++;
                     }
 
-                    g.DrawString("Уток на поляне: " + legsCount + " (утят: " + ducklingsCount + ")", titleFont, Brushes.White, 24, 22);
+                    g.DrawString("Уток на поляне: " + adultsCount + " (утят: " + ducklingsCount + ")", titleFont, Brushes.White, 24, 22);
                     g.DrawString("Отложено яиц: " + _eggs.Count + " | Вылупилось: " + _ducklingsHatched, statsFont, Brushes.LightGoldenrodYellow, 24, 46);
                     g.DrawString("Подбито уток: " + _ducksHit + " | Разбито яиц: " + _eggsBroken, statsFont, Brushes.LightSalmon, 24, 66);
 

@@ -426,10 +426,10 @@ namespace EternalDuckHunt3D
             }
             else
             {
-                float szc = Math.Max(2f, 0.28f * scaleF);
+                float size = Math.Max(2f, 0.28f * scaleF);
                 using (SolidBrush sb = new SolidBrush(p.Col))
                 {
-                    g.FillEllipse(sb, pt.X - szc / 2f, pt.Y - szc / 2f, szc, szc);
+                    g.FillEllipse(sb, pt.X - size / 2f, pt.Y - size / 2f, size, size);
                 }
             }
         }
