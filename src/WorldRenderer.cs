@@ -65,12 +65,9 @@ namespace EternalDuckHunt3D
             // Push Eggs
             foreach (var egg in eggs)
             {
-                // Objects are copied into locals before the lambdas capture them, so each queued
-                // draw keeps its own object, point and depth.
                 if (!egg.IsAlive) continue;
-                Egg currentEgg = egg;
                 float depth;
-                PointF pt = currentEgg.Pos.Project(camPos, yaw, pitch, w, h, out depth);
+                PointF pt = egg.Pos.Project(camPos, yaw, pitch, w, h, out depth);
                 if (depth > 1.0f)
                 {
                     // Drawing is deferred: items are gathered first, then sorted, so that nearer
@@ -87,15 +84,14 @@ namespace EternalDuckHunt3D
             foreach (var duck in ducks)
             {
                 if (!duck.IsAlive) continue;
-                Duck currentDuck = duck;
                 float depth;
-                PointF pt = currentDuck.Pos.Project(camPos, yaw, pitch, w, h, out depth);
+                PointF pt = duck.Pos.Project(camPos, yaw, pitch, w, h, out depth);
                 if (depth > 1.0f)
                 {
                     items.Add(new RenderItem
                     {
                         Depth = depth,
-                        DrawAction = () => DrawDuck(g, currentDuck, pt, depth, yaw)
+                        DrawAction = () => DrawDuck(g, duck, pt, depth, yaw)
                     });
                 }
             }
@@ -104,15 +100,14 @@ namespace EternalDuckHunt3D
             foreach (var p in particles)
             {
                 if (p.Life <= 0) continue;
-                Particle currentP = p;
                 float depth;
-                PointF pt = currentP.Pos.Project(camPos, yaw, pitch, w, h, out depth);
+                PointF pt = p.Pos.Project(camPos, yaw, pitch, w, h, out depth);
                 if (depth > 1.0f)
                 {
                     items.Add(new RenderItem
                     {
                         Depth = depth,
-                        DrawAction = () => DrawParticle(g, currentP, pt, depth)
+                        DrawAction = () => DrawParticle(g, p, pt, depth)
                     });
                 }
             }
@@ -329,10 +324,9 @@ namespace EternalDuckHunt3D
                 g.FillEllipse(shadowColor, pt.X - shadW / 2f, shadowY - shadH / 2f, shadW, shadH);
             }
 
-            float velWorldX = duck.Vel.X;
             // Rotates the velocity by the camera yaw, so the sign of velX tells whether the duck
             // moves left or right on screen. Zero counts as facing right.
-            float velX = velWorldX * (float)Math.Cos(camYaw) - duck.Vel.Z * (float)Math.Sin(camYaw);
+            float velX = duck.Vel.X * (float)Math.Cos(camYaw) - duck.Vel.Z * (float)Math.Sin(camYaw);
             int facingDir = (velX >= 0) ? 1 : -1;
 
             Color bodyColor, headColor;
