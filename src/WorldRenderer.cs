@@ -315,7 +315,7 @@ namespace EternalDuckHunt3D
 
             // The shadow is pushed down by the duck's height above ground, using the same
             // 650/depth scale. This treats Pos.Y as screen-space drop and ignores pitch.
-            float shadowY = pt.Y + duck.Pos.Y * (650f / depth);
+            float shadowY = pt.Y + duck.Pos.Y * scaleF;
             float shadW = pScale * 1.4f;
             float shadH = pScale * 0.35f;
 
